@@ -42,7 +42,6 @@ namespace NAudio.CoreAudioApi
                 if (read == 0)
                 {
                     _reader.Position = 0;
-                    if (_reader.Length == 0) Thread.Sleep(10);
                     continue;
                 }
                 DataAvailable?.Invoke(this, new WaveInEventArgs(buffer, read));
