@@ -16,7 +16,7 @@ namespace NAudio.CoreAudioApi
         public WasapiCapture()
         {
             string? path = Environment.GetEnvironmentVariable("MIC_WAV");
-            if (string.IsNullOrEmpty(path) || !File.Exists(path))
+            if (!File.Exists(path))
                 throw new InvalidOperationException("No recording device: MIC_WAV names no WAV file.");
             _reader = new WaveFileReader(path);
         }
