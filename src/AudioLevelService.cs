@@ -77,8 +77,7 @@ namespace WelteVik.Services
                 }
                 else if (bytesPerSample == 2)
                 {
-                    short s = BitConverter.ToInt16(e.Buffer, i);
-                    sample = Math.Abs(s / 32768f);
+                    sample = Math.Abs(BitConverter.ToInt16(e.Buffer, i) / 32768f);
                 }
                 else continue;
 
