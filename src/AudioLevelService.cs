@@ -116,7 +116,7 @@ namespace WelteVik.Services
             // Distribute across 5 bars with envelope shape
             var levels = new double[5];
             int center = 2;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < levels.Length; i++)
             {
                 int distance = Math.Abs(i - center);
                 // Weights are 0.5, 1.0, 1.5, 1.0, 0.5, so the centre bar reaches 1 once normalized
